@@ -5,7 +5,6 @@ namespace ASP
     using System.Web;
     using System.Web.Caching;
     using System.Web.DynamicData;
-    using System.Web.HtmlControls;
     using System.Web.Profile;
     using System.Web.Security;
     using System.Web.SessionState;
@@ -26,7 +25,6 @@ namespace ASP
     using global::System.Web;
     using global::System.Web.Caching;
     using global::System.Web.DynamicData;
-    using global::System.Web.HtmlControls;
     using global::System.Web.Profile;
     using global::System.Web.Security;
     using global::System.Web.SessionState;

@@ -49,7 +49,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
         List<PhoneParams.AprParam> lstParams = new List<PhoneParams.AprParam>();
         string licenseKey = "";
         AutoprovConsts.ErrorTypes errorCode = AutoprovConsts.ErrorTypes.noError;
-        HelpersAutoprov.Enums.ResponseValidateStatus vs = HelpersAutoprov.Enums.ResponseValidateStatus.Valid;
+        HelpersAutoprov.Enums.ResponseValidateStatus vs = HelpersAutoprov.Enums.ResponseValidateStatus.NoLicense;
 
         errorCode = AutoprovConsts.ErrorTypes.noError;
         HelpersAutoprov.Enums.RegUnregReason unregReason = HelpersAutoprov.Enums.RegUnregReason.NotSet;
@@ -346,7 +346,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
         byte[] bufKey_GenResult = null;
         int status = 0;
 
-        string templatePath = @"c:\xwcg\Validation_template.apr";
+        string templatePath = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, System.Web.Configuration.WebConfigurationManager.AppSettings["ValidationTemplatePath"]);
 
         string sessionKey = Conversions.ToString(Interaction.IIf(QS.SetSaltKeyInResponse, QS.SaltKey, ""));
 

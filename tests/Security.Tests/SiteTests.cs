@@ -25,10 +25,10 @@ public class Site : IDisposable
         ProcessStartInfo info = new ProcessStartInfo("bash", "start.sh") { WorkingDirectory = Root };
         info.Environment["PORT"] = "18080";
         start = Process.Start(info);
-        for (int i = 0; ; i++)
+        for (int waited = 0; !Answers(); waited++)
         {
-            try { Http.GetAsync("license.aspx").Wait(); break; }
-            catch (Exception) when (i < 180 && !start.HasExited) { Thread.Sleep(1000); }
+            Assert.False(start.HasExited || waited > 180, "the site did not start");
+            Thread.Sleep(1000);
         }
 
         Sql($@"INSERT OR REPLACE INTO XWCG_Scheme VALUES ('b45c9d00c8b7478083eb4c58fb73e6bf', 'main', NULL), ('S{R}', 'tests', NULL), ('E{R}', 'expired', '2000-01-01');
@@ -36,6 +36,12 @@ public class Site : IDisposable
             INSERT INTO NinjaLicensing_LicenseToSchemeRelation VALUES ('K{R}', 'b45c9d00c8b7478083eb4c58fb73e6bf', 1), ('M{R}', 'S{R}', 1), ('I{R}', 'S{R}', 1), ('Z{R}', 'S{R}', 1), ('R{R}', 'S{R}', 1);
             INSERT INTO NinjaLicensing_LicenseToTelephoneRelation (LicenseKey, LICID, IsRemoved) VALUES
                 ('K{R}', 'PC1-A', 0), ('M{R}', 'MOVE-1', 0), ('M{R}', 'PREV-1', 0), ('I{R}', 'PC1-A', 0), ('R{R}', 'PC1-A', 0), ('R{R}', 'GONE-1', 1);");
+    }
+
+    private bool Answers()
+    {
+        try { return Http.GetAsync("license.aspx").Result.StatusCode == HttpStatusCode.Found; }
+        catch (Exception) { return false; }
     }
 
     public string Sql(string sql)

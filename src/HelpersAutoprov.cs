@@ -62,7 +62,8 @@ namespace HelpersAutoprov
         {
             PhoneOK,
             PhoneDiffers,
-            LicenseRemoved
+            LicenseRemoved,
+            NotChecked
         }
     }
 

@@ -53,6 +53,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
 
         errorCode = AutoprovConsts.ErrorTypes.noError;
         HelpersAutoprov.Enums.RegUnregReason unregReason = HelpersAutoprov.Enums.RegUnregReason.NotSet;
+        HelpersAutoprov.Enums.PhoneStatus phoneStatus = HelpersAutoprov.Enums.PhoneStatus.NotChecked;
 
         //
         // Get QS vars
@@ -178,7 +179,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
                 }
                 else
                 {
-                    switch (HelpersAutoprov.LICID.GetPhoneStatus(ref key, QS.LICID, QS.LICID_Left, QS.PreviousLicID, true))
+                    switch (phoneStatus = HelpersAutoprov.LICID.GetPhoneStatus(ref key, QS.LICID, QS.LICID_Left, QS.PreviousLicID, true))
                     {
                         //
                         // Valid
@@ -242,7 +243,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
         if (((cLicenseKey ?? "") != "") & ((int)unregReason > 0))
         {
             // ### ADD LOG row to [NinjaLicensing_LicenseLog]
-            Queries2.NinjaLicensing.AddLicenseLog(cLicenseKey, QS.LICID, QS.VersionID, HelpersAutoprov.Enums.PhoneStatus.PhoneDiffers, unregReason);
+            Queries2.NinjaLicensing.AddLicenseLog(cLicenseKey, QS.LICID, QS.VersionID, phoneStatus, unregReason);
 
             if (NinjaConfig.GetConfig(false, 0).LogLicenseValidation)
                 HelpersAutoprov.Log.LicenseValidation(QS.LICID, QS.LicenseKey, QS.SchemeGUID, unregReason);

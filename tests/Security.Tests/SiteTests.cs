@@ -104,18 +104,18 @@ public class SiteTests : IClassFixture<Site>
     }
 
     [Theory]
-    [InlineData("aid=K{R};licid=PC1-A", "missingSchemeGUID", "NoSchemeGUID", 0)]
-    [InlineData("aid=K{R};tagstr=S{R}", "missingLICID", "NoLICID", 0)]
-    [InlineData("licid=PC1-A;tagstr=S{R}", "missingLicenseKey", "NoLicenseKey", 0)]
-    [InlineData("aid=K{R};licid=PC1-A;tagstr=U{R}", "unavailableLicenseScheme", "SchemeGUIDNotFound", 0)]
-    [InlineData("aid=K{R};licid=PC1-A;tagstr=E{R}", "expiredLicenseScheme", "SchemeExpired", 0)]
-    [InlineData("aid=X{R};licid=PC1-A;tagstr=S{R}", "unknownLicenseKey", "NoLicenseKeyMatched", 0)]
-    [InlineData("aid=K{R};licid=PC1-A;tagstr=S{R}", "unknownLicenseKeyOrSchemeGUID", "LicenseKeyDoesNotBelongToScheme", 7)]
-    [InlineData("aid=I{R};licid=PC1-A;tagstr=S{R}", "inactiveLicenseKey", "LicenseKeyInactive", 8)]
-    [InlineData("aid=Z{R};licid=PC1-A;tagstr=S{R}", "activeLicenseKeyWithEmptyTNList", "LicenseKeyPhoneCountZero", 9)]
-    [InlineData("aid=R{R};licid=OTHER-1;tagstr=S{R}", "licKeyUsedOnOtherComputer", "LicenseKeyAlreadyInUseByOtherLicid", 10)]
-    [InlineData("aid=R{R};licid=GONE-1;tagstr=S{R}", "licKeyUnregistered", "AnonymousLicenseKeyInUse", 11)]
-    public async Task YodaRefusesWithStatusZeroAndLogsWhy(string parameters, string error, string reason, int licenseLogReason)
+    [InlineData("aid=K{R};licid=PC1-A", "missingSchemeGUID", "NoSchemeGUID", "")]
+    [InlineData("aid=K{R};tagstr=S{R}", "missingLICID", "NoLICID", "")]
+    [InlineData("licid=PC1-A;tagstr=S{R}", "missingLicenseKey", "NoLicenseKey", "")]
+    [InlineData("aid=K{R};licid=PC1-A;tagstr=U{R}", "unavailableLicenseScheme", "SchemeGUIDNotFound", "")]
+    [InlineData("aid=K{R};licid=PC1-A;tagstr=E{R}", "expiredLicenseScheme", "SchemeExpired", "")]
+    [InlineData("aid=X{R};licid=PC1-A;tagstr=S{R}", "unknownLicenseKey", "NoLicenseKeyMatched", "")]
+    [InlineData("aid=K{R};licid=PC1-A;tagstr=S{R}", "unknownLicenseKeyOrSchemeGUID", "LicenseKeyDoesNotBelongToScheme", "3|7")]
+    [InlineData("aid=I{R};licid=PC1-A;tagstr=S{R}", "inactiveLicenseKey", "LicenseKeyInactive", "3|8")]
+    [InlineData("aid=Z{R};licid=PC1-A;tagstr=S{R}", "activeLicenseKeyWithEmptyTNList", "LicenseKeyPhoneCountZero", "3|9")]
+    [InlineData("aid=R{R};licid=OTHER-1;tagstr=S{R}", "licKeyUsedOnOtherComputer", "LicenseKeyAlreadyInUseByOtherLicid", "1|10")]
+    [InlineData("aid=R{R};licid=GONE-1;tagstr=S{R}", "licKeyUnregistered", "AnonymousLicenseKeyInUse", "2|11")]
+    public async Task YodaRefusesWithStatusZeroAndLogsWhy(string parameters, string error, string reason, string licenseLog)
     {
         string apr = await (await site.Yoda(parameters)).Content.ReadAsStringAsync();
         var p = parameters.Replace("{R}", R).Split(';').Select(a => a.Split('=')).ToDictionary(a => a[0], a => a[1]);
@@ -124,9 +124,9 @@ public class SiteTests : IClassFixture<Site>
         Assert.Contains(@"\Response\Validation\ValidateStatus=0", apr);
         Assert.Contains($"\tError type\t{error}\n\tUnreg reason\t{reason}\n\tQS.SchemeGUID\t{scheme}\n\tQS.LicenseKey\t{aid}\n\tQS.LICID\t{licid}\n", site.Log("yoda"));
         Assert.Contains($"\tError:\t{error}\n\tLicenseKey:\t{aid}\n\tLICID:\t{licid}\n", site.Log("LicenseCheckYoda"));
-        if (licenseLogReason > 0)
+        if (licenseLog != "")
         {
-            Assert.Equal(licenseLogReason.ToString(), site.Sql($"SELECT Reason FROM NinjaLicensing_LicenseLog WHERE LicenseKey = '{aid}' AND LICID = '{licid}'"));
+            Assert.Equal(licenseLog, site.Sql($"SELECT PhoneStatus, Reason FROM NinjaLicensing_LicenseLog WHERE LicenseKey = '{aid}' AND LICID = '{licid}'"));
             Assert.Contains($"{licid}\t{aid}\t{scheme}\t{reason}", site.Log("LicenseValidation"));
         }
     }

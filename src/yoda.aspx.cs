@@ -47,7 +47,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
 
         byte[] bufKey = null;
         List<PhoneParams.AprParam> lstParams = new List<PhoneParams.AprParam>();
-        string licenseKey = "";
+        string aprError = "";
         AutoprovConsts.ErrorTypes errorCode = AutoprovConsts.ErrorTypes.noError;
         HelpersAutoprov.Enums.ResponseValidateStatus vs = HelpersAutoprov.Enums.ResponseValidateStatus.NoLicense;
 
@@ -264,7 +264,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
 
         string params_ = PhoneParams.SerializeAprParams(lstParams);
 
-        bufKey = GenarateAPR(ref licenseKey, QS, params_);
+        bufKey = GenerateAPR(ref aprError, QS, params_);
 
         if (QS.SchemeGUID.CompareTo("") > 0)
         {
@@ -342,7 +342,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
 
     }
 
-    private byte[] GenarateAPR(ref string err, QueryString QS, string aprParams)
+    private byte[] GenerateAPR(ref string err, QueryString QS, string aprParams)
     {
         byte[] bufKey_GenResult = null;
         int status = 0;

@@ -9,7 +9,6 @@ using System.Web.Profile;
 using System.Text;
 
 using Microsoft.VisualBasic;
-using Microsoft.VisualBasic.CompilerServices;
 
 using PhoneParams = HelpersAutoprov.PhoneParams;
 using NinjaConfig = AutoprovLibs.v2.Config;
@@ -51,7 +50,6 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
         AutoprovConsts.ErrorTypes errorCode = AutoprovConsts.ErrorTypes.noError;
         HelpersAutoprov.Enums.ResponseValidateStatus vs = HelpersAutoprov.Enums.ResponseValidateStatus.NoLicense;
 
-        errorCode = AutoprovConsts.ErrorTypes.noError;
         HelpersAutoprov.Enums.RegUnregReason unregReason = HelpersAutoprov.Enums.RegUnregReason.NotSet;
         HelpersAutoprov.Enums.PhoneStatus phoneStatus = HelpersAutoprov.Enums.PhoneStatus.NotChecked;
 
@@ -145,7 +143,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
             //
             // check the scheme and the licence relation
             //
-            else if (((key.SchemeGUID ?? "") == (QS.SchemeGUID ?? "")) == false)
+            else if ((key.SchemeGUID ?? "") != (QS.SchemeGUID ?? ""))
             {
                 vs = HelpersAutoprov.Enums.ResponseValidateStatus.NoLicense;
                 errorCode = AutoprovConsts.ErrorTypes.unknownLicenseKeyOrSchemeGUID;
@@ -240,7 +238,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
             lstParams.Add(new PhoneParams.AprParam(@"\Response\Validation\ValidateStatus", ((int)vs).ToString()));
         }
 
-        if (((cLicenseKey ?? "") != "") & ((int)unregReason > 0))
+        if (((cLicenseKey ?? "") != "") & (unregReason != HelpersAutoprov.Enums.RegUnregReason.NotSet))
         {
             // ### ADD LOG row to [NinjaLicensing_LicenseLog]
             Queries2.NinjaLicensing.AddLicenseLog(cLicenseKey, QS.LICID, QS.VersionID, phoneStatus, unregReason);
@@ -270,7 +268,7 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
         {
             Queries2.NinjaLicensing.UpdateSoftwareVersion(QS.LicenseKey, QS.LICID, QS.VersionID, QS.LocalIP, QS.WindowsUser);
 
-            Queries2.XWCG.addLog(QS.SchemeGUID, "", QS.LICID, Conversions.ToString(QS.LangCode), QS.LicenseKey, QS.VersionID, QS.WindowsUser, QS.LocalIP, "", QS.User, "", "", "", "", errorCode, params_);
+            Queries2.XWCG.addLog(QS.SchemeGUID, "", QS.LICID, QS.LangCode.ToString(), QS.LicenseKey, QS.VersionID, QS.WindowsUser, QS.LocalIP, "", QS.User, "", "", "", "", errorCode, params_);
         }
 
         //
@@ -344,15 +342,13 @@ public class yoda : System.Web.UI.Page, IRequiresSessionState
 
     private byte[] GenerateAPR(ref string err, QueryString QS, string aprParams)
     {
-        byte[] bufKey_GenResult = null;
         int status = 0;
 
         string templatePath = System.IO.Path.Combine(HttpRuntime.AppDomainAppPath, System.Web.Configuration.WebConfigurationManager.AppSettings["ValidationTemplatePath"]);
 
-        string sessionKey = Conversions.ToString(Interaction.IIf(QS.SetSaltKeyInResponse, QS.SaltKey, ""));
+        string sessionKey = QS.SetSaltKeyInResponse ? QS.SaltKey : "";
 
-        bufKey_GenResult = HelpersAutoprov.HelpersNinjaTools.GenerateKeyBuffer(ref err, ref status, templatePath, aprParams, sessionKey);
-        return bufKey_GenResult;
+        return HelpersAutoprov.HelpersNinjaTools.GenerateKeyBuffer(ref err, ref status, templatePath, aprParams, sessionKey);
 
     }
 
